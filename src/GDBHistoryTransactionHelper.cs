@@ -233,7 +233,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
                 // same OID and the same from time.
                 featureRecords[oid].Add(from, rec);
             }
-            Marshal.ReleaseComObject(archiveCursor);
+            if (Marshal.IsComObject(archiveCursor))
+                Marshal.ReleaseComObject(archiveCursor);
 
             IJTXChangeFactory2 factory = new JTXChangeFactoryClass() as IJTXChangeFactory2;
             IWorkspace sessionsTableWorkspace = db.JTXWorkspace;
@@ -276,7 +277,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
                     // session table is expected to hold at most one row per archive time.
                     jobDates.Add(archTime, jobRecord);
                 }
-                Marshal.ReleaseComObject(sessionsCursor);
+                if (Marshal.IsComObject(sessionsCursor))
+                    Marshal.ReleaseComObject(sessionsCursor);
             }
             db.LogMessage(5, 500, "GetChangesFromWhereClause: Done building JobSessionRecords");
 

@@ -10,7 +10,6 @@ using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Display;
-using ESRI.ArcGIS.DisplayUI;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.JTX;
 
@@ -509,8 +508,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			{
 				if (m_ipDatabase == null)
 				{
-					Type aType = Type.GetTypeFromCLSID(typeof(AppRefClass).GUID);
-					object docTypes = Activator.CreateInstance(aType);
+					object docTypes = new AppRefClass();
 					IApplication pApp = docTypes as IApplication;
 					var temp = pApp.FindExtensionByName(Properties.Resources.ExtensionName) as IJTXExtension;
 					// Cached after the first success; a failed lookup is retried on the next call.

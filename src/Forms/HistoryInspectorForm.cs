@@ -12,7 +12,6 @@ using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Framework;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Display;
-using ESRI.ArcGIS.DisplayUI;
 using ESRI.ArcGIS.Editor;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
@@ -958,7 +957,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         }
 
         wsEdit.StopEditOperation();
-        System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+        if (System.Runtime.InteropServices.Marshal.IsComObject(cursor))
+          System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
       }
     }
 
@@ -2048,6 +2048,26 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       get { return Handle.ToInt32(); }
     }
     #region IDockableWindowDef Members
+
+    /// <summary>
+    /// The host calls this with the application when it creates the window. The window follows
+    /// the document's active view, and takes its database and map from the JTX extension and the
+    /// focus map.
+    /// </summary>
+    public void OnCreate(object hook)
+    {
+      m_app = (IApplication)hook;
+      NON_DISPLAY_FIELDS = new ArrayList(fields);
+      m_afterDraw = new IActiveViewEvents_AfterDrawEventHandler(AfterDraw);
+      m_AVCDocument = new IDocumentEvents_ActiveViewChangedEventHandler(OnActiveViewChanged);
+      ((IDocumentEvents_Event)m_app.Document).ActiveViewChanged += m_AVCDocument;
+      OnActiveViewChanged();
+
+      IJTXExtension jtxExtension = (IJTXExtension)m_app.FindExtensionByName(Properties.Resources.ExtensionName);
+      Database = jtxExtension.Database;
+      Map = ((IMxDocument)m_app.Document).FocusMap;
+      m_spatRefMap = Map.SpatialReference;
+    }
 
     public void OnDestroy()
     {
