@@ -116,7 +116,7 @@ namespace GDBHistoryTransactionTools.Tests
       using (var connection = new NpgsqlConnection(WorkspaceClass.DefaultConnectionString))
       {
         connection.Open();
-        string sql = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Ui).Assembly.Location), "sample.sql"));
+        string sql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.sql"));
         new NpgsqlCommand(sql, connection).ExecuteNonQuery();
       }
     }

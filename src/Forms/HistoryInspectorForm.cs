@@ -259,6 +259,21 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
     public void LoadInspector(Hashtable pFeatures, int closestIndex, IApplication pApp)
     {
       treeView1.Nodes.Clear();
+
+      // Each feature node holds an empty placeholder, so that expanding it loads the feature's
+      // logged transactions (treeView1_BeforeExpand).
+      int index = 0;
+      foreach (DictionaryEntry entry in pFeatures)
+      {
+        TreeNode layerNode = treeView1.Nodes.Add(entry.Key.ToString());
+        layerNode.Tag = entry.Key;
+        TreeNode featureNode = layerNode.Nodes.Add(((IFeature)entry.Value).OID.ToString());
+        featureNode.Tag = "GFID";
+        featureNode.Nodes.Add("");
+        if (index == closestIndex)
+          treeView1.SelectedNode = featureNode;
+        index++;
+      }
     }
 
     /// <summary>
