@@ -50,16 +50,19 @@ namespace GDBHistoryTransactionTools.Tests
       var changes = Enumerable.Range(0, set.Count).Select(i => set[i]).ToList();
 
       // Parcel 1 began before any session (no insert), was updated in both jobs (each update a
-      // pair); parcel 3 was deleted in job 102.
+      // pair); parcel 2 was inserted in job 101 and updated in job 102; parcel 3 was deleted in job 102.
       Assert.Equal(new[]
       {
         "PARCELS 1 update 2024-03-01 10:00 job 101 alice GDBHISTORY",
         "PARCELS 1 update 2024-03-01 10:00 job 101 alice GDBHISTORY",
         "PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY",
         "PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY",
+        "PARCELS 2 insert 2024-03-02 11:00 job 101 alice GDBHISTORY",
+        "PARCELS 2 update 2024-03-06 14:15 job 102 bob GDBHISTORY",
+        "PARCELS 2 update 2024-03-06 14:15 job 102 bob GDBHISTORY",
         "PARCELS 3 delete 2024-03-06 14:15 job 102 bob GDBHISTORY",
       }, changes.Select(Describe).OrderBy(s => s));
-      Assert.Equal(new[] { T1, T3, T4 }, records.Select(r => r.ArchiveTime).OrderBy(t => t));
+      Assert.Equal(new[] { T1, T2, T3, T4 }, records.Select(r => r.ArchiveTime).OrderBy(t => t));
 
       IJTXChange attributes = changes.First(c => c.ChangeTime == T1);
       Assert.Equal(new object[] { 1, 1, 2, 2 }, new[] { Value(attributes.BeforeFeature, "LANDUSE"), Value(attributes.BeforeFeature, "STATUS"),

@@ -12,9 +12,9 @@ namespace GDBHistoryTransactionTools.Tests
 {
   public class HistoryInspectorTests
   {
-    // Pixels of the 500 x 500 view over 1000 x 1000 map units: parcel 1 lies at (200, 200) and
-    // parcel 3 at (800, 200) in map units; nothing lies at (900, 900).
-    private const int Parcel1X = 100, Parcel1Y = 400, Parcel3X = 400, NothingX = 450, NothingY = 50;
+    // Pixels of the 500 x 500 view over 1000 x 1000 map units: parcels 1, 2 and 3 lie at (200, 200),
+    // (500, 200) and (800, 200) in map units; nothing lies at (900, 900).
+    private const int Parcel1X = 100, Parcel2X = 250, Parcel3X = 400, ParcelY = 400, NothingX = 450, NothingY = 50;
 
     private static IGeometry Rectangle(double xMax, double yMax)
     {
@@ -36,18 +36,18 @@ namespace GDBHistoryTransactionTools.Tests
     {
       using (var ui = new Ui(102))
       {
-        ui.Host.Click(Parcel1X, Parcel1Y);
+        ui.Host.Click(Parcel2X, ParcelY);
 
         TreeNode layer = ui.Tree.Nodes.Cast<TreeNode>().Single();
         TreeNode feature = layer.Nodes.Cast<TreeNode>().Single();
-        Assert.Equal(new[] { "PARCELS", "1" }, new[] { layer.Text, feature.Text });
-        Assert.Equal(new[] { T1 + " - Job 101", T3 + " - Job 102" }, ui.Nodes(feature.Nodes).Select(n => n.Text));
+        Assert.Equal(new[] { "PARCELS", "2" }, new[] { layer.Text, feature.Text });
+        Assert.Equal(new[] { T2 + " - Job 101", T4 + " - Job 102" }, ui.Nodes(feature.Nodes).Select(n => n.Text));
         Assert.Same(feature.Nodes[1], ui.Tree.SelectedNode);
-        Assert.Equal(new[] { "Shape: ... -> ..." }, ui.Grid());
+        Assert.Equal(new[] { "STATUS: Planned -> Built" }, ui.Grid());
 
         ui.Tree.SelectedNode = feature.Nodes[0];
-        Assert.Equal(new[] { "LANDUSE: Residential -> Commercial", "STATUS: Active -> Retired" }, ui.Grid());
-        Assert.Equal(new[] { "PARCELS", T1.ToString(), "101", "alice", "Modify" },
+        Assert.Equal(new[] { "PARCEL_TYPE: INSERT -> 2", "LANDUSE: INSERT -> Industrial", "STATUS: INSERT -> Planned", "OWNER: INSERT -> City" }, ui.Grid());
+        Assert.Equal(new[] { "PARCELS", T2.ToString(), "101", "alice", "Add" },
                      new[] { "lblClassValue", "lblDateValue", "lblJobIDValue", "lblLoggedByValue", "lblTransTypeValue" }.Select(ui.Label));
 
         ui.Host.Click(NothingX, NothingY);
@@ -62,7 +62,7 @@ namespace GDBHistoryTransactionTools.Tests
     {
       using (var ui = new Ui(102))
       {
-        ui.Host.Click(Parcel1X, Parcel1Y);
+        ui.Host.Click(Parcel1X, ParcelY);
         Assert.Equal(new[] { "draw polygon rgb(180,230,250) esriROPCopyPen [100 100 300 300]",
                              "draw polygon rgb(100,180,255) esriROPCopyPen [100 100 300 350]" }, ui.Drawn());
 
@@ -93,7 +93,7 @@ namespace GDBHistoryTransactionTools.Tests
         ui.Host.Command.OnClick();
         ui.Host.Find<ComboBox>("cboLayerSelection").SelectedIndex = 1;
         ui.Drawn();
-        ui.Host.Click(Parcel1X, Parcel1Y);
+        ui.Host.Click(Parcel1X, ParcelY);
 
         TreeNode feature = ui.Tree.Nodes.Cast<TreeNode>().Single().Nodes.Cast<TreeNode>().Single();
         Assert.Equal(new[] { "PARCELS", "1" }, new[] { feature.Parent.Text, feature.Text });
@@ -128,7 +128,7 @@ namespace GDBHistoryTransactionTools.Tests
       {
         using (var ui = new Ui(102))
         {
-          ui.Host.Click(Parcel1X, Parcel1Y);
+          ui.Host.Click(Parcel1X, ParcelY);
           TreeNode update = ui.Tree.Nodes[0].Nodes[0].Nodes[0];
           Assert.Equal(new[] { false, false }, ui.RightClick(update, -1));
 
@@ -140,7 +140,7 @@ namespace GDBHistoryTransactionTools.Tests
 
           ui.Host.Command.OnClick();
           ui.Host.Find<ComboBox>("cboLayerSelection").SelectedIndex = 1;
-          ui.Host.Click(Parcel3X, Parcel1Y);
+          ui.Host.Click(Parcel3X, ParcelY);
           Assert.Equal(new[] { true, false }, ui.RightClick(ui.Tree.Nodes[0].Nodes[0].Nodes[0], 0));
           IRow recreated = Row("PARCELS", 3);
           Assert.Equal("Jones", recreated.get_Value(4));

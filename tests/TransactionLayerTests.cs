@@ -42,9 +42,11 @@ namespace GDBHistoryTransactionTools.Tests
 
         Assert.Equal(new[] { "INSERT: ROADS 2 insert 2024-03-05 09:30 job 102 bob GDBHISTORY" }, Elements(group.get_Layer(0)));
         Assert.Equal(new[] { "After: HYDRANTS 1 update 2024-03-06 14:15 job 102 bob GDBHISTORY",
-                             "After: PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY" }, Elements(modifies.get_Layer(0)));
+                             "After: PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY",
+                             "After: PARCELS 2 update 2024-03-06 14:15 job 102 bob GDBHISTORY" }, Elements(modifies.get_Layer(0)));
         Assert.Equal(new[] { "Before: HYDRANTS 1 update 2024-03-06 14:15 job 102 bob GDBHISTORY",
-                             "Before: PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY" }, Elements(modifies.get_Layer(1)));
+                             "Before: PARCELS 1 update 2024-03-05 09:30 job 102 bob GDBHISTORY",
+                             "Before: PARCELS 2 update 2024-03-06 14:15 job 102 bob GDBHISTORY" }, Elements(modifies.get_Layer(1)));
         Assert.Equal(new[] { "DELETE: PARCELS 3 delete 2024-03-06 14:15 job 102 bob GDBHISTORY" }, Elements(group.get_Layer(2)));
       }
     }
