@@ -9,7 +9,7 @@ using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Carto
 {
-  public enum esriViewDrawPhase { esriViewNone = 0, esriViewGeography = 2, esriViewGraphics = 8, esriViewForeground = 32 }
+  public enum esriViewDrawPhase { esriViewGeography = 2, esriViewForeground = 32 }
 
   public interface ILayer { string Name { get; set; } bool Visible { get; set; } }
   public interface IFeatureLayer : ILayer { IFeatureClass FeatureClass { get; set; } }
@@ -71,7 +71,7 @@ namespace ESRI.ArcGIS.Carto
     public string Type { get; set; }
     public ISpatialReference SpatialReference { get; set; }
 
-    public virtual void Draw(IDisplay display, object trackCancel)
+    public void Draw(IDisplay display, object trackCancel)
     {
       IScreenDisplay screen = (IScreenDisplay)display;
       screen.SetSymbol(m_symbol);
@@ -98,7 +98,6 @@ namespace ESRI.ArcGIS.Carto
     public int ElementCount => m_elements.Count;
     public void AddElement(IElement element) { m_elements.Add(element); }
     public IElement get_Element(int index) { return m_elements[index]; }
-    public override void Draw(IDisplay display, object trackCancel) { m_elements.ForEach(e => e.Draw(display, trackCancel)); }
   }
 
   public class ElementCollection : IElementCollection

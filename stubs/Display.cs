@@ -8,7 +8,7 @@ namespace ESRI.ArcGIS.Display
 {
   public enum esriRasterOpCode { esriROPNotXOrPen = 10, esriROPCopyPen = 13 }
   public enum esriScreenCache { esriNoScreenCache = -1 }
-  public enum esriSimpleMarkerStyle { esriSMSCircle = 0, esriSMSSquare = 1 }
+  public enum esriSimpleMarkerStyle { esriSMSCircle = 0 }
 
   public interface IColor { bool NullColor { get; set; } }
   public interface IRgbColor : IColor { int Red { get; set; } int Green { get; set; } int Blue { get; set; } }

@@ -17,7 +17,7 @@ namespace ESRI.ArcGIS.Geometry
     esriGeometryEnvelope = 5, esriGeometryPath = 6, esriGeometryRing = 11, esriGeometryBag = 17
   }
   public enum esriGeometryDimension { esriGeometry0Dimension = 1, esriGeometry1Dimension = 2, esriGeometry2Dimension = 4 }
-  public enum esriSegmentExtension { esriNoExtension = 0, esriExtendTangents = 3 }
+  public enum esriSegmentExtension { esriExtendTangents = 3 }
 
   public interface ISpatialReference { string Name { get; } }
 
