@@ -101,6 +101,13 @@ namespace GDBHistoryTransactionTools.Tests
         Assert.Same(feature.Nodes[0], ui.Tree.SelectedNode);
         Assert.Equal(new[] { "Shape: ... -> ..." }, ui.Grid());
         Assert.Equal("draw polygon default esriROPNotXOrPen [100 100 300 350]", ui.Drawn().Last());
+
+        // A point graphic is kept only inside the search box: hydrant 1 lies at (200, 700), and a
+        // click 8 pixels away finds it within the tolerance but on the box's edge.
+        ui.Host.Click(Parcel1X, 150);
+        Assert.Equal(new[] { "HYDRANTS", "1", T4 + " - Job 102" }, new[] { ui.Tree.Nodes[0], ui.Tree.Nodes[0].Nodes[0], ui.Tree.SelectedNode }.Select(n => n.Text));
+        ui.Host.Click(Parcel1X + 8, 150);
+        Assert.Empty(ui.Tree.Nodes);
       }
     }
 
