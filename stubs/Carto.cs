@@ -112,22 +112,14 @@ namespace ESRI.ArcGIS.Carto
   }
   public class ElementCollectionClass : ElementCollection { }
 
-  internal class EnumElement : IEnumElement
+  internal class EnumElement : ListEnumerator<IElement>, IEnumElement
   {
-    private readonly List<IElement> m_elements;
-    private int m_next;
-    public EnumElement(List<IElement> elements) { m_elements = elements; }
-    public void Reset() { m_next = 0; }
-    public IElement Next() { return m_next < m_elements.Count ? m_elements[m_next++] : null; }
+    public EnumElement(List<IElement> elements) : base(elements) { }
   }
 
-  internal class EnumLayer : IEnumLayer
+  internal class EnumLayer : ListEnumerator<ILayer>, IEnumLayer
   {
-    private readonly List<ILayer> m_layers;
-    private int m_next;
-    public EnumLayer(List<ILayer> layers) { m_layers = layers; }
-    public void Reset() { m_next = 0; }
-    public ILayer Next() { return m_next < m_layers.Count ? m_layers[m_next++] : null; }
+    public EnumLayer(List<ILayer> layers) : base(layers) { }
   }
 
   public abstract class LayerClass : ILayer

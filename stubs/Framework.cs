@@ -3,6 +3,7 @@
 // without the host, holding only the members the plug-in calls and what a host needs to fill them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 
@@ -12,6 +13,16 @@ namespace ESRI.ArcGIS.esriSystem
   public interface IName { object Open(); }
   /// <summary>Identifies a kind of layer; the stand-in map's get_Layers takes null for all.</summary>
   public class UID { }
+
+  /// <summary>What every enumeration of the stand-in shares: its items in order, then null.</summary>
+  internal class ListEnumerator<T> where T : class
+  {
+    private readonly List<T> m_items;
+    private int m_next;
+    public ListEnumerator(IEnumerable<T> items) { m_items = items.ToList(); }
+    public void Reset() { m_next = 0; }
+    public T Next() { return m_next < m_items.Count ? m_items[m_next++] : null; }
+  }
 }
 
 namespace ESRI.ArcGIS.Framework

@@ -410,12 +410,8 @@ namespace ESRI.ArcGIS.Geodatabase
     public object Open() { return m_workspace.OpenTable(Name); }
   }
 
-  internal class EnumDatasetNameClass : IEnumDatasetName
+  internal class EnumDatasetNameClass : ListEnumerator<IDatasetName>, IEnumDatasetName
   {
-    private readonly List<IDatasetName> m_names;
-    private int m_next;
-    public EnumDatasetNameClass(IEnumerable<IDatasetName> names) { m_names = names.ToList(); }
-    public void Reset() { m_next = 0; }
-    public IDatasetName Next() { return m_next < m_names.Count ? m_names[m_next++] : null; }
+    public EnumDatasetNameClass(IEnumerable<IDatasetName> names) : base(names) { }
   }
 }
