@@ -146,7 +146,8 @@ namespace ESRI.ArcGIS.Carto
     /// <summary>The elements whose shape lies within the tolerance of the point, or null when none does.</summary>
     public IEnumElement LocateElements(IPoint point, double tolerance)
     {
-      var found = m_elements.Where(e => GeometryClass.ToNts(e.Geometry).IsWithinDistance(GeometryClass.ToNts(point), tolerance)).ToList();
+      var location = GeometryClass.ToNts(point);
+      var found = m_elements.Where(e => GeometryClass.ToNts(e.Geometry).IsWithinDistance(location, tolerance)).ToList();
       return found.Count == 0 ? null : new EnumElement(found);
     }
   }

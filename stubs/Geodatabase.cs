@@ -253,7 +253,10 @@ namespace ESRI.ArcGIS.Geodatabase
       var values = m_workspace.Query("SELECT * FROM " + Name + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where), out string[] names);
       var rows = values.Select(v => NewRow(v)).ToList();
       if (queryFilter is ISpatialFilter filter && filter.Geometry != null)
-        rows = rows.Where(r => ((IFeature)r).Shape is IGeometry shape && GeometryClass.ToNts(shape).Intersects(GeometryClass.ToNts(filter.Geometry))).ToList();
+      {
+        var area = GeometryClass.ToNts(filter.Geometry);
+        rows = rows.Where(r => ((IFeature)r).Shape is IGeometry shape && GeometryClass.ToNts(shape).Intersects(area)).ToList();
+      }
       return new CursorClass(names, rows);
     }
     IFeatureCursor IFeatureClass.Search(IQueryFilter queryFilter, bool recycling) { return (IFeatureCursor)Search(queryFilter, recycling); }
@@ -273,9 +276,9 @@ namespace ESRI.ArcGIS.Geodatabase
     /// <summary>Writes the row: a new one is inserted with the next OBJECTID, any other updated.</summary>
     internal void Store(RowClass row)
     {
-      var columns = m_fields.Fields.Where(f => f.Name != OIDFieldName).ToList();
-      object[] values = columns.Select(f => row.Values[FindField(f.Name)]).Select(v => v is IGeometry g ? GeometryClass.ToNts(g).AsText() : v).ToArray();
       int oid = FindField(OIDFieldName);
+      var columns = m_fields.Fields.Where((f, i) => i != oid).ToList();
+      object[] values = row.Values.Where((v, i) => i != oid).Select(v => v is IGeometry g ? GeometryClass.ToNts(g).AsText() : v).ToArray();
       if (row.Values[oid] == DBNull.Value)
         row.Values[oid] = m_workspace.Scalar("INSERT INTO " + Name + " (" + OIDFieldName + string.Concat(columns.Select(f => ", " + f.Name)) +
           ") VALUES ((SELECT COALESCE(MAX(" + OIDFieldName + "), 0) + 1 FROM " + Name + ")" + string.Concat(columns.Select((f, i) => ", @p" + i)) +
