@@ -288,10 +288,10 @@ namespace ESRI.ArcGIS.Geodatabase
           " WHERE " + OIDFieldName + " = @p" + columns.Count, values.Concat(new[] { row.Values[oid] }).ToArray());
     }
 
-    private static esriFieldType FieldType(string column, Type type)
+    private esriFieldType FieldType(string column, Type type)
     {
-      if (column == "OBJECTID") return esriFieldType.esriFieldTypeOID;
-      if (column == "SHAPE") return esriFieldType.esriFieldTypeGeometry;
+      if (column == OIDFieldName) return esriFieldType.esriFieldTypeOID;
+      if (column == ShapeFieldName) return esriFieldType.esriFieldTypeGeometry;
       if (type == typeof(short)) return esriFieldType.esriFieldTypeSmallInteger;
       if (type == typeof(int) || type == typeof(long)) return esriFieldType.esriFieldTypeInteger;
       if (type == typeof(float)) return esriFieldType.esriFieldTypeSingle;
