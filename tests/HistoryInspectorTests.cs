@@ -99,6 +99,7 @@ namespace GDBHistoryTransactionTools.Tests
         Assert.Equal(new[] { "PARCELS", "1" }, new[] { feature.Parent.Text, feature.Text });
         Assert.Equal(new[] { T3 + " - Job 102" }, ui.Nodes(feature.Nodes).Select(n => n.Text));
         Assert.Same(feature.Nodes[0], ui.Tree.SelectedNode);
+        Assert.True(ui.Host.Find<Panel>("pnlTransactionInfo").Visible);
         Assert.Equal(new[] { "Shape: ... -> ..." }, ui.Grid());
         Assert.Equal("draw polygon default esriROPNotXOrPen [100 100 300 350]", ui.Drawn().Last());
 

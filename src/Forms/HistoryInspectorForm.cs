@@ -528,11 +528,11 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         }
 
         LogDebugMessage("PopulateGraphicsInLayer: Done populating tree");
-        // The last change node added is selected, which draws its details. If none was added, the
-        // details panel is hidden.
+        // The last change node added is selected, which draws its details. The details panel is
+        // hidden only when no change node of this click is selected.
         if (changeNode != null)
           treeView1.SelectedNode = changeNode;
-        else
+        else if (treeView1.SelectedNode == null || !m_nodeGeometries.ContainsKey(treeView1.SelectedNode))
           pnlTransactionInfo.Visible = false;
 
         LogDebugMessage("~PopulateGraphicsInLayer");
