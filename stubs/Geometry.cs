@@ -201,11 +201,11 @@ namespace ESRI.ArcGIS.Geometry
     public int GeometryCount => Parts.Count;
     public IGeometry get_Geometry(int index) { return Parts[index]; }
 
-    /// <summary>Inserts before the index given in before; appends when none is given or it is
-    /// past the end.</summary>
+    /// <summary>Inserts before the index given in before, which may be the count to append; appends
+    /// when none is given. An index past the count throws.</summary>
     public void AddGeometry(IGeometry inGeometry, ref object before, ref object after)
     {
-      int index = before is int i && i < Parts.Count ? i : Parts.Count;
+      int index = before is int i ? i : Parts.Count;
       Parts.Insert(index, inGeometry);
     }
 

@@ -1055,10 +1055,9 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
 
             if (!m_hideAfter)
             {
-              // A position of 1 places the after shape after the before shape when the before
-              // shape is shown. When it is hidden, the bag is empty and the position refers to the
-              // end.
-              addPos = 1;
+              // The position is the bag's count, so the after shape goes at the end: after the
+              // before shape when that is shown, or alone in the empty bag when it is hidden.
+              addPos = m_geomCol.GeometryCount;
               m_geomCol.AddGeometry(afterShapeCopy, ref addPos, ref addObj);
               m_drawSymCol.Add(GetDrawSym(afterShapeCopy.GeometryType, change.ChangeType, false));
             }
