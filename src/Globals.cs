@@ -307,14 +307,14 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 		}
 
 		/// <summary>
-		/// Returns null for any geometry other than point, polyline or polygon. The symbol is
-		/// looked up before the switch, so any other geometry type throws instead, having no entry
+		/// Returns null for any geometry other than point, polyline or polygon, which have no entry
 		/// in the symbol table.
 		/// </summary>
 		private static IElement CreateNewGraphic(IGeometry pGeometry, jtxTransactionLayers lTransLayerType)
 		{
 			IElement pElement;
-			ISymbol pMarkerSymbol = symbols[lTransLayerType][pGeometry.GeometryType];
+			ISymbol pMarkerSymbol;
+			symbols[lTransLayerType].TryGetValue(pGeometry.GeometryType, out pMarkerSymbol);
 			switch (pGeometry.GeometryType)
 			{
 				case esriGeometryType.esriGeometryPoint:

@@ -52,7 +52,7 @@ namespace GDBHistoryTransactionTools.Tests
     }
 
     [Fact]
-    public void GenerateTransactionLayer_GivesNoLayerForNoChanges_AndSkipsAnEmptyShapeWithItsMessage()
+    public void GenerateTransactionLayer_GivesNoLayerForNoChanges_AndSkipsAnEmptyShapeOrAMultipointWithItsMessage()
     {
       using (var ui = new Ui(102))
       {
@@ -63,12 +63,19 @@ namespace GDBHistoryTransactionTools.Tests
         row.Shape = new PolygonClass();
         IJTXChange change = new JTXChangeFactoryClass().CreateFromRows2(null, 7, "", (IDataset)parcels, "OBJECTID",
                                                                         jtxTransactionType.jtxInsert, Ui.T1, null, row, "carol");
+        var multipoint = new GeometryBagClass();
+        object end = Type.Missing;
+        multipoint.AddGeometry(new PointClass { X = 1, Y = 1 }, ref end, ref end);
+        var multipointRow = (IFeature)parcels.CreateRow();
+        multipointRow.Shape = multipoint;
+        IJTXChange multipointChange = new JTXChangeFactoryClass().CreateFromRows2(null, 7, "", (IDataset)parcels, "OBJECTID",
+                                                                                  jtxTransactionType.jtxInsert, Ui.T1, null, multipointRow, "carol");
         TextWriter error = Console.Error;
         var log = new StringWriter();
         Console.SetError(log);
         try
         {
-          var layer = (ICompositeLayer)Globals.GenerateTransactionLayer("empty", new List<IJTXChange> { change });
+          var layer = (ICompositeLayer)Globals.GenerateTransactionLayer("empty", new List<IJTXChange> { change, multipointChange });
           Assert.Empty(Elements(layer.get_Layer(0)));
         }
         finally
