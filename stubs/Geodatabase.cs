@@ -131,7 +131,7 @@ namespace ESRI.ArcGIS.Geodatabase
     ITable OpenTable(string name);
     IQueryDef CreateQueryDef();
   }
-  public interface IWorkspaceEdit { void StartEditOperation(); void StopEditOperation(); }
+  public interface IWorkspaceEdit { void StartEditOperation(); void StopEditOperation(); void AbortEditOperation(); }
   public interface IDatabaseConnectionInfo2 { esriConnectionDBMS ConnectionDBMS { get; } }
 
   /// <summary>A geodatabase in a PostgreSQL database, reached through the connection string in
@@ -152,6 +152,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public IQueryDef CreateQueryDef() { return new QueryDefClass(this); }
     public void StartEditOperation() { m_transaction = Connection.BeginTransaction(); }
     public void StopEditOperation() { m_transaction.Commit(); m_transaction = null; }
+    public void AbortEditOperation() { m_transaction.Rollback(); m_transaction = null; }
 
     public IEnumDatasetName get_DatasetNames(esriDatasetType datasetType)
     {

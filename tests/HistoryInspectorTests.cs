@@ -141,6 +141,11 @@ namespace GDBHistoryTransactionTools.Tests
           Assert.Equal(new[] { false, false }, ui.RightClick(update, -1));
 
           ui.Host.Editor.StartEditing(ui.Host.Workspace);
+          // A value the table refuses leaves the feature as it was, and the next apply still works.
+          Execute("ALTER TABLE PARCELS ADD CONSTRAINT STATUS_SET CHECK (STATUS > 1)");
+          ui.RightClick(update, 0);
+          Assert.Equal(350.0, ((EnvelopeClass)((IFeature)Row("PARCELS", 1)).Shape.Envelope).YMax);
+          Execute("ALTER TABLE PARCELS DROP CONSTRAINT STATUS_SET");
           Assert.Equal(new[] { true, true }, ui.RightClick(update, 0));
           IFeature parcel = (IFeature)Row("PARCELS", 1);
           Assert.Equal(new object[] { 1, 1 }, new[] { parcel.get_Value(2), parcel.get_Value(3) });
@@ -152,7 +157,7 @@ namespace GDBHistoryTransactionTools.Tests
           Assert.Equal(new[] { true, false }, ui.RightClick(ui.Tree.Nodes[0].Nodes[0].Nodes[0], 0));
           IRow recreated = Row("PARCELS", 3);
           Assert.Equal("Jones", recreated.get_Value(4));
-          Assert.Equal(new[] { "Apply Values", "Apply Values" }, ui.Boxes);
+          Assert.Equal(new[] { "Error", "Apply Values", "Apply Values" }, ui.Boxes);
         }
       }
       finally

@@ -110,15 +110,20 @@ namespace GDBHistoryTransactionTools.Tests
       return new WorkspaceClass().OpenTable(table).Search(new QueryFilterClass { WhereClause = "OBJECTID = " + oid }, false).NextRow();
     }
 
-    /// <summary>Loads the sample geodatabase again, undoing what a test wrote.</summary>
-    public static void ReloadSample()
+    /// <summary>Runs SQL on the sample geodatabase.</summary>
+    public static void Execute(string sql)
     {
       using (var connection = new NpgsqlConnection(WorkspaceClass.DefaultConnectionString))
       {
         connection.Open();
-        string sql = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.sql"));
         new NpgsqlCommand(sql, connection).ExecuteNonQuery();
       }
+    }
+
+    /// <summary>Loads the sample geodatabase again, undoing what a test wrote.</summary>
+    public static void ReloadSample()
+    {
+      Execute(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.sql")));
     }
   }
 }

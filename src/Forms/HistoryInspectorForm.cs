@@ -892,88 +892,101 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         IWorkspaceEdit wsEdit = (IWorkspaceEdit)ws;
         wsEdit.StartEditOperation();
 
-        ICursor cursor = editTable.Update(qf, false);
-        IRow row = cursor.NextRow();
+        ICursor cursor = null;
+        try
+        {
+          cursor = editTable.Update(qf, false);
+          IRow row = cursor.NextRow();
 
-        if (row == null)
-        {
-          // If the row no longer exists, for example after a delete, applying before values
-          // creates it again. Applying after values to a missing row does nothing.
-          if (before)
-            row = editTable.CreateRow();
-        }
-        
-        if (row != null)
-        {
-          // Set the shape
-          if (row is IFeature)
+          if (row == null)
           {
-            IFeature feat = (IFeature)row;
-
-            IGeometry bShape = null;
-            IGeometry aShape = null;
-
-            if (change.BeforeFeature != null)
-              bShape = change.BeforeFeature.Shape;
-
-            if (change.AfterFeature != null)
-              aShape = change.AfterFeature.Shape;
-
-            bool bOneNull = bShape == null || aShape == null;
-
-            // When one side has no shape, as for adds and deletes, the shape that exists is
-            // written whichever side was chosen.
-            if (bOneNull)
-            {
-              if (bShape != null)
-                feat.Shape = bShape;
-              else
-                feat.Shape = aShape;
-            }
-            else if (before)
-              feat.Shape = change.BeforeFeature.Shape;
-            else
-              feat.Shape = change.AfterFeature.Shape;
+            // If the row no longer exists, for example after a delete, applying before values
+            // creates it again. Applying after values to a missing row does nothing.
+            if (before)
+              row = editTable.CreateRow();
           }
-          // The shape is stored before the attributes, and each of the two stores writes the row
-          // within the same edit operation.
-          row.Store();
-          IJTXFeature bFeature = change.BeforeFeature;
-          IJTXFeature aFeature = change.AfterFeature;
-
-          int cnt = GetFieldCount(change);
-          for (int i = 0; i < cnt; i++)
+        
+          if (row != null)
           {
-            string fieldName = GetFieldName(change, i);
-            if (fieldName == null)
-              continue;
-
-            int idx = editTable.FindField(fieldName);
-
-            if (idx != -1)
+            // Set the shape
+            if (row is IFeature)
             {
-              IField f = editTable.Fields.get_Field(idx);
-              // Only editable, non-geometry fields are copied. Fields are matched by name, so the
-              // field order in the history can differ from the table's.
-              if (f != null && f.Editable && f.Type != esriFieldType.esriFieldTypeGeometry)
+              IFeature feat = (IFeature)row;
+
+              IGeometry bShape = null;
+              IGeometry aShape = null;
+
+              if (change.BeforeFeature != null)
+                bShape = change.BeforeFeature.Shape;
+
+              if (change.AfterFeature != null)
+                aShape = change.AfterFeature.Shape;
+
+              bool bOneNull = bShape == null || aShape == null;
+
+              // When one side has no shape, as for adds and deletes, the shape that exists is
+              // written whichever side was chosen.
+              if (bOneNull)
               {
-                if (before && change.BeforeFeature != null)
-                  row.set_Value(idx, change.BeforeFeature.get_Value(i));
-                else if (!before && change.AfterFeature != null)
-                  row.set_Value(idx, change.AfterFeature.get_Value(i));
+                if (bShape != null)
+                  feat.Shape = bShape;
+                else
+                  feat.Shape = aShape;
+              }
+              else if (before)
+                feat.Shape = change.BeforeFeature.Shape;
+              else
+                feat.Shape = change.AfterFeature.Shape;
+            }
+            // The shape is stored before the attributes, and each of the two stores writes the row
+            // within the same edit operation.
+            row.Store();
+            IJTXFeature bFeature = change.BeforeFeature;
+            IJTXFeature aFeature = change.AfterFeature;
+
+            int cnt = GetFieldCount(change);
+            for (int i = 0; i < cnt; i++)
+            {
+              string fieldName = GetFieldName(change, i);
+              if (fieldName == null)
+                continue;
+
+              int idx = editTable.FindField(fieldName);
+
+              if (idx != -1)
+              {
+                IField f = editTable.Fields.get_Field(idx);
+                // Only editable, non-geometry fields are copied. Fields are matched by name, so the
+                // field order in the history can differ from the table's.
+                if (f != null && f.Editable && f.Type != esriFieldType.esriFieldTypeGeometry)
+                {
+                  if (before && change.BeforeFeature != null)
+                    row.set_Value(idx, change.BeforeFeature.get_Value(i));
+                  else if (!before && change.AfterFeature != null)
+                    row.set_Value(idx, change.AfterFeature.get_Value(i));
+                }
               }
             }
+            row.Store();
+
+            MessageBox.Show(Properties.Resources.ChangesApplied,
+                            Properties.Resources.ApplyChanges,
+                            MessageBoxButtons.OK, MessageBoxIcon.Information);
           }
-          row.Store();
 
-          MessageBox.Show(Properties.Resources.ChangesApplied,
-                          Properties.Resources.ApplyChanges,
-                          MessageBoxButtons.OK, MessageBoxIcon.Information);
+          wsEdit.StopEditOperation();
         }
-
-        wsEdit.StopEditOperation();
-        if (System.Runtime.InteropServices.Marshal.IsComObject(cursor))
-          System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+        catch (Exception ex)
+        {
+          // A store that fails undoes the whole edit operation, so no value is half applied.
+          wsEdit.AbortEditOperation();
+          MessageBox.Show(this, ex.Message, Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+        finally
+        {
+          if (cursor != null && System.Runtime.InteropServices.Marshal.IsComObject(cursor))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+        }
       }
     }
 
