@@ -384,11 +384,11 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
                                 jobDatabaseID = jobDates[sortedDates.Keys[i + 1]].DatabaseID;
                                 loggedBy = jobDates[sortedDates.Keys[i + 1]].LoggedBy;
                             }
-                            // Two jtxUpdateTo changes with identical arguments are added for each
-                            // update, so every update appears twice in the returned set.
+                            // Each update is added as a pair, its update-to change followed by its
+                            // update-from counterpart, and the callers read the two together.
                             IJTXChange updatedIn = factory.CreateFromRows2(db, jobID, jobDatabaseID, currentDataset, objectClassOIDField, jtxTransactionType.jtxUpdateTo, sortedDates.Keys[i + 1], fromRow, archFromRow, loggedBy);
                             retVal.Add(updatedIn);
-                            IJTXChange updatedOut = factory.CreateFromRows2(db, jobID, jobDatabaseID, currentDataset, objectClassOIDField, jtxTransactionType.jtxUpdateTo, sortedDates.Keys[i + 1], fromRow, archFromRow, loggedBy);
+                            IJTXChange updatedOut = factory.CreateFromRows2(db, jobID, jobDatabaseID, currentDataset, objectClassOIDField, jtxTransactionType.jtxUpdateFrom, sortedDates.Keys[i + 1], fromRow, archFromRow, loggedBy);
                             retVal.Add(updatedOut);
                         }
                     }

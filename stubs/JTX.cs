@@ -20,11 +20,12 @@ namespace ESRI.ArcGIS.JTX.Utilities
 
 namespace ESRI.ArcGIS.JTX
 {
-  /// <summary>The three kinds of change, each under the names the callers use for it.</summary>
+  /// <summary>The three kinds of change, each under the names the callers use for it. Both halves of
+  /// an update pair (to and from) read as an update.</summary>
   public enum jtxTransactionType
   {
     jtxTransactionTypeAdd = 1, jtxTransactionTypeInsert = 1, jtxInsert = 1,
-    jtxTransactionTypeUpdate = 2, jtxTransactionTypeModify = 2, jtxUpdateTo = 2,
+    jtxTransactionTypeUpdate = 2, jtxTransactionTypeModify = 2, jtxUpdateTo = 2, jtxUpdateFrom = 2,
     jtxTransactionTypeDelete = 3, jtxDelete = 3
   }
 
