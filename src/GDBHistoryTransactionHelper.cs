@@ -250,13 +250,13 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
             def.WhereClause = GenerateDateClause("ARCHIVE_TIME", distinctDates, sessionsTableDBMSType);
             def.SubFields = "ARCHIVE_TIME,JTX_HISTORY_SESSIONS.JOB_ID,LOGGED_BY,DATA_WS_ID";
             db.LogMessage(6, 500, "GetChangesFromWhereClause: Where clause = " + def.WhereClause);
-            ICursor sessionsCursor = def.Evaluate();
 
-            // Session rows are read only when the caller passes no jobDates. A caller-supplied map
-            // is used as given, and sessionsCursor is then never read or released here.
+            // Session rows are queried and read only when the caller passes no jobDates. A
+            // caller-supplied map is used as given.
             if (jobDates == null)
             {
                 db.LogMessage(5, 500, "GetChangesFromWhereClause: Building JobSessionRecords");
+                ICursor sessionsCursor = def.Evaluate();
                 jobDates = new Dictionary<DateTime,JobSessionRecord>();
                 int archiveTimeField = sessionsCursor.FindField("ARCHIVE_TIME");
                 int jobIDField = sessionsCursor.FindField("JTX_HISTORY_SESSIONS.JOB_ID");

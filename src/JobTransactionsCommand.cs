@@ -57,6 +57,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
                 jobRecord.DatabaseID = (string)row.get_Value(dataWSIDField);
                 jobDates.Add(jobRecord.ArchiveTime, jobRecord);
             }
+            if (Marshal.IsComObject(sessionsCursor))
+                Marshal.ReleaseComObject(sessionsCursor);
 
             IMxDocument mxDoc = (IMxDocument)m_app.Document;
             IMap map = mxDoc.FocusMap;

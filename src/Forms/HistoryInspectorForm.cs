@@ -153,9 +153,11 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
 
     private void OnActiveViewChanged()
     {
-      // The AfterDraw handler is attached to the new view before m_activeView is updated. Dispose
-      // later removes it from m_activeView.
+      // The AfterDraw handler moves from the previous view to the new one before m_activeView is
+      // updated. Dispose later removes it from m_activeView.
       IMxDocument mxDoc = (IMxDocument)m_app.Document;
+      if (m_activeView != null)
+        ((IActiveViewEvents_Event)m_activeView).AfterDraw -= m_afterDraw;
       ((IActiveViewEvents_Event)mxDoc.ActiveView).AfterDraw += m_afterDraw;
       m_activeView = mxDoc.ActiveView;
     }
@@ -414,6 +416,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
             
             feature = featCursor.NextFeature();
           }
+          if (System.Runtime.InteropServices.Marshal.IsComObject(featCursor))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(featCursor);
           
           // layersWithFeatures and whereClauseList are added to together, so the same index in
           // each refers to the same layer. GetChanges relies on this pairing.
@@ -629,6 +633,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
             IRowSubtypes rowSt = (IRowSubtypes)row;
             subtypeCode = rowSt.SubtypeCode;
           }
+          if (System.Runtime.InteropServices.Marshal.IsComObject(cursor))
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
         }
       }
 
