@@ -1,8 +1,13 @@
 #!/usr/bin/env bash
-# Starts this machine's PostgreSQL when it is down, makes the gdbhistory role and database when
+# Starts this machine's PostgreSQL when it does not answer (clearing pid files that a killed
+# server left behind, when no server process is left), makes the gdbhistory role and database when
 # they are missing, and loads the sample geodatabase into it.
 set -e
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+if ! pg_isready -q; then
+  pgrep -u postgres -x postgres >/dev/null ||
+    rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/15-main.pid
+  pg_ctlcluster 15 main start
+fi
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'gdbhistory'\"" | grep -q 1 ||
   su postgres -c "psql -c \"CREATE ROLE gdbhistory LOGIN PASSWORD 'gdbhistory'\""
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'gdbhistory'\"" | grep -q 1 ||
