@@ -206,13 +206,13 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 
 			pLayer.Name = pName;
 
-			ITransactionLayer pMyTempLayer = new TransactionLayer((ICompositeGraphicsLayer)pLayer);
-			pMyTempLayer.MarkerSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPoint] as IMarkerSymbol;
-			pMyTempLayer.LineSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPolyline] as ILineSymbol;
-			pMyTempLayer.FillSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPolygon] as IFillSymbol;
+			ITransactionLayer pSubLayer = new TransactionLayer((ICompositeGraphicsLayer)pLayer);
+			pSubLayer.MarkerSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPoint] as IMarkerSymbol;
+			pSubLayer.LineSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPolyline] as ILineSymbol;
+			pSubLayer.FillSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPolygon] as IFillSymbol;
 		
-			pGroupLayer.Add((ILayer) pMyTempLayer);
-			pMyTempLayer = null;
+			pGroupLayer.Add((ILayer) pSubLayer);
+			pSubLayer = null;
 		}
 
 		/// <summary>
@@ -280,11 +280,11 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 
 		private static ISymbol GenerateMarkerSymbol(IRgbColor pColor)
 		{
-			ISimpleMarkerSymbol pDiggerCursor = new SimpleMarkerSymbolClass();
-			pDiggerCursor.Color = pColor;
+			ISimpleMarkerSymbol pMarkerSymbol = new SimpleMarkerSymbolClass();
+			pMarkerSymbol.Color = pColor;
 			// Size 5 in points.
-			pDiggerCursor.Size = 5;
-			return pDiggerCursor as ISymbol;
+			pMarkerSymbol.Size = 5;
+			return pMarkerSymbol as ISymbol;
 		}
 
 		private static ISymbol GenerateLineSymbol(IRgbColor pColor)
@@ -313,23 +313,23 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 		private static IElement CreateNewGraphic(IGeometry pGeometry, jtxTransactionLayers lTransLayerType)
 		{
 			IElement pElement;
-			ISymbol pMarkerSymbol;
-			symbols[lTransLayerType].TryGetValue(pGeometry.GeometryType, out pMarkerSymbol);
+			ISymbol pSymbol;
+			symbols[lTransLayerType].TryGetValue(pGeometry.GeometryType, out pSymbol);
 			switch (pGeometry.GeometryType)
 			{
 				case esriGeometryType.esriGeometryPoint:
 				{
-					pElement = GetPointElement((IPoint) pGeometry, pMarkerSymbol);
+					pElement = GetPointElement((IPoint) pGeometry, pSymbol);
 					break;
 				}
 				case esriGeometryType.esriGeometryPolyline:
 				{
-					pElement = GetLineElement(pGeometry, pMarkerSymbol);
+					pElement = GetLineElement(pGeometry, pSymbol);
 					break;
 				}
 				case esriGeometryType.esriGeometryPolygon:
 				{
-					pElement = GetPolyElement((IPolygon) pGeometry, pMarkerSymbol);
+					pElement = GetPolyElement((IPolygon) pGeometry, pSymbol);
 					break;
 				}
 				default :
@@ -508,11 +508,10 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			{
 				if (m_ipDatabase == null)
 				{
-					object docTypes = new AppRefClass();
-					IApplication pApp = docTypes as IApplication;
-					var temp = pApp.FindExtensionByName(Properties.Resources.ExtensionName) as IJTXExtension;
+					IApplication pApp = new AppRefClass() as IApplication;
+					IJTXExtension pJTXExtension = pApp.FindExtensionByName(Properties.Resources.ExtensionName) as IJTXExtension;
 					// Cached after the first success; a failed lookup is retried on the next call.
-					m_ipDatabase = temp.Database;
+					m_ipDatabase = pJTXExtension.Database;
 				}
 				m_ipDatabase.LogMessage(level, code, message);
 			}
