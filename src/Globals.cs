@@ -54,8 +54,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			IGroupElement groupDeletes = new GroupElementClass();
 			IGroupElement pGroupElement = null;
 
-			ElementCollection pElemCollection = new ElementCollection();
-
 			IElement pElement;
 			IElementProperties pElProps = null;
             // Symbols are built once per process and shared by every layer this class creates.
@@ -212,7 +210,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			pSubLayer.FillSymbol = symbols[lTxnLayer][esriGeometryType.esriGeometryPolygon] as IFillSymbol;
 		
 			pGroupLayer.Add((ILayer) pSubLayer);
-			pSubLayer = null;
 		}
 
 		/// <summary>
@@ -222,15 +219,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 		private static void GenerateSymbols()
 		{
 			LogMessage(5, 1000, "GDBHistoryTransactionTools: GenerateSymbols");
-			IDictionary<jtxTransactionLayers, IRgbColor> layerColors = null;
-			if (layerColors == null) 
-			{
-				layerColors = new Dictionary<jtxTransactionLayers, IRgbColor>();
-			} 
-			else 
-			{
-				layerColors.Clear();
-			}
+			IDictionary<jtxTransactionLayers, IRgbColor> layerColors = new Dictionary<jtxTransactionLayers, IRgbColor>();
 
 			IRgbColor pColor = new RgbColorClass();
 			pColor.Green = 255;
@@ -290,7 +279,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 		private static ISymbol GenerateLineSymbol(IRgbColor pColor)
 		{
 			ISimpleLineSymbol pLineSymbol = new SimpleLineSymbolClass();
-			pLineSymbol.Color = (IColor)pColor;
+			pLineSymbol.Color = pColor;
 			pLineSymbol.Width = 2;
 			return pLineSymbol as ISymbol;
 		}
@@ -301,7 +290,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			// The outline is a default simple line symbol, not tinted with the fill colour.
 			ISimpleLineSymbol pTempPolyLineSymbol = new SimpleLineSymbolClass();   
 			pPolySymbol = new SimpleFillSymbolClass();
-			pPolySymbol.Color = (IColor)pColor;
+			pPolySymbol.Color = pColor;
 			pPolySymbol.Outline = pTempPolyLineSymbol;
 			return pPolySymbol as ISymbol;
 		}
@@ -396,18 +385,12 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 			IElement pElement = null;
 			IGraphicElement pgraphicElement;
 
-			IPoint pPoint = new PointClass();
-			
 			// Only emptiness is checked here; a null symbol still produces an element.
 			if (pGeometry.IsEmpty == true)
 			{
 				return null;
 			}
 
-			((IPolyline)pGeometry).QueryPoint(esriSegmentExtension.esriExtendTangents, .5, true, pPoint);
-			IPoint pFromPoint = ((IPolyline)pGeometry).FromPoint;
-			IPoint pToPoint = ((IPolyline)pGeometry).ToPoint;
-			
 			pLineElement = new LineElementClass();
 			pLineElement.Symbol = pLineSymbol;
 			pElement = (IElement) pLineElement;

@@ -100,7 +100,7 @@ namespace ESRI.ArcGIS.Carto
     public IElement get_Element(int index) { return m_elements[index]; }
   }
 
-  public class ElementCollection : IElementCollection
+  public class ElementCollectionClass : IElementCollection
   {
     internal readonly List<IElement> Elements = new List<IElement>();
     public int Count => Elements.Count;
@@ -110,7 +110,6 @@ namespace ESRI.ArcGIS.Carto
       linkedFeatureID = -1;
     }
   }
-  public class ElementCollectionClass : ElementCollection { }
 
   internal class EnumElement : ListEnumerator<IElement>, IEnumElement
   {

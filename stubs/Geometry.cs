@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using NetTopologySuite.Geometries;
-using NetTopologySuite.LinearReferencing;
 using Nts = NetTopologySuite.Geometries.Geometry;
 
 namespace ESRI.ArcGIS.Geometry
@@ -17,7 +16,6 @@ namespace ESRI.ArcGIS.Geometry
     esriGeometryEnvelope = 5, esriGeometryPath = 6, esriGeometryRing = 11, esriGeometryBag = 17
   }
   public enum esriGeometryDimension { esriGeometry0Dimension = 1, esriGeometry1Dimension = 2, esriGeometry2Dimension = 4 }
-  public enum esriSegmentExtension { esriExtendTangents = 3 }
 
   public interface ISpatialReference { string Name { get; } }
 
@@ -38,12 +36,7 @@ namespace ESRI.ArcGIS.Geometry
     IPoint LowerRight { get; }
     void CenterAt(IPoint p);
   }
-  public interface IPolyline : IGeometry
-  {
-    IPoint FromPoint { get; }
-    IPoint ToPoint { get; }
-    void QueryPoint(esriSegmentExtension extension, double distanceAlongCurve, bool asRatio, IPoint outPoint);
-  }
+  public interface IPolyline : IGeometry { }
   public interface IPolygon : IGeometry { }
   public interface IPath : IGeometry { }
   public interface IGeometryBag : IGeometry { }
@@ -222,18 +215,6 @@ namespace ESRI.ArcGIS.Geometry
     public PolylineClass() : this(new IGeometry[0]) { }
     internal PolylineClass(IEnumerable<IGeometry> paths) : base(paths) { }
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryPolyline;
-    public IPoint FromPoint => Vertex(((PathClass)Parts.First()).Points.First());
-    public IPoint ToPoint => Vertex(((PathClass)Parts.Last()).Points.Last());
-
-    public void QueryPoint(esriSegmentExtension extension, double distanceAlongCurve, bool asRatio, IPoint outPoint)
-    {
-      Nts line = ToNts();
-      Coordinate c = new LengthIndexedLine(line).ExtractPoint(asRatio ? distanceAlongCurve * line.Length : distanceAlongCurve);
-      outPoint.X = c.X;
-      outPoint.Y = c.Y;
-    }
-
-    private IPoint Vertex(Coordinate c) { return new PointClass { X = c.X, Y = c.Y, SpatialReference = SpatialReference }; }
 
     internal override Nts ToNts()
     {
