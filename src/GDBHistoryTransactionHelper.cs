@@ -46,7 +46,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
                 case esriConnectionDBMS.esriDBMS_SQLServer:
                     return "'9999-12-30'";
                 default:
-                    return GenerateDate(dbType, new DateTime(9999, 12, 30));
+                    return GenerateDate(dbType, Globals.ROUGH_NULL_DATE_TIME);
             }
         }
 
@@ -123,7 +123,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
         {
             string fromField = regInfo.FromFieldName;
             string toField = regInfo.ToFieldName;
-            string tableName = regInfo.ArchiveTableName;
             string retVal = oidField;
 
             retVal += " IN (SELECT ";
@@ -180,7 +179,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 
             string fromField = regInfo.FromFieldName;
             string toField = regInfo.ToFieldName;
-            string oidFieldName = regInfo.OIDFieldName;
             string objectClassOIDField = dataset.OIDFieldName;
 
             int fromFieldIndex = archiveCursor.FindField(fromField);
@@ -341,8 +339,8 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools
 
                     IRow fromRow = currentRecord[from].row;
                     // For the last version, a delete is produced only when its end time is at or
-                    // below Globals.ROUGH_NULL_DATE_TIME. The same check at line 184 marks rows at
-                    // or above that bound as active. A row whose end time equals the bound passes
+                    // below Globals.ROUGH_NULL_DATE_TIME. Reading the archive marks rows at or
+                    // above that bound as active. A row whose end time equals the bound passes
                     // both checks.
                     if (moreInFuture && to <= Globals.ROUGH_NULL_DATE_TIME)
                     {
