@@ -179,7 +179,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       FeatureSelected(treeView1.SelectedNode);
     }
 
-    private void mnuItemApplyVals_Click(object sender, EventArgs e)
+    private void mnuItemApplyBeforeVals_Click(object sender, EventArgs e)
     {
       ApplyChanges(true);
     }
@@ -1858,7 +1858,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       // 
       this.mnuItemApplyBeforeVals.Index = 0;
       resources.ApplyResources(this.mnuItemApplyBeforeVals, "mnuItemApplyBeforeVals");
-      this.mnuItemApplyBeforeVals.Click += new System.EventHandler(this.mnuItemApplyVals_Click);
+      this.mnuItemApplyBeforeVals.Click += new System.EventHandler(this.mnuItemApplyBeforeVals_Click);
       // 
       // mnuItemApplyAfterVals
       // 
