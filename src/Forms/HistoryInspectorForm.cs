@@ -226,7 +226,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       {
         if (e.Node.Nodes.Count == 0 || e.Node.Nodes[0].Text == "")
         {
-          string gfid = e.Node.Text.ToString();
+          string gfid = e.Node.Text;
           // Single quotes are doubled so that a GFID containing a quote stays inside the string
           // literal.
           string whereClause = "GFID = '" + gfid.Replace("'", "''") + "'";
@@ -336,7 +336,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         IPointCollection pathPoints = (IPointCollection)path;
         pathPoints.AddPointCollection((IPointCollection)rings.get_Geometry(i));
         object missing = System.Type.Missing;
-        paths.AddGeometry((IGeometry)path, ref missing, ref missing);
+        paths.AddGeometry(path, ref missing, ref missing);
       }
       return polyline;
     }
@@ -360,7 +360,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
           return;
         }
         IDataset dataset = (IDataset)featureClass;
-        IWorkspace ws = dataset.Workspace;
         IGeoDataset geoDataset = dataset as IGeoDataset;
 
         string oidColumn = GetOIDColumn(featureClass);
@@ -423,7 +422,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
           // each refers to the same layer. GetChanges relies on this pairing.
           if (!string.IsNullOrEmpty(whereClause))
           {
-            layersWithFeatures.Add(layer as IFeatureLayer);
+            layersWithFeatures.Add(featureLayer);
             whereClauseList.Add(whereClause);
           }
         }
@@ -616,7 +615,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       int subtypeCode = -1;
       if (db != null)
       {
-        inTable = db.OpenTable(change.DatasetName) as ITable;
+        inTable = db.OpenTable(change.DatasetName);
         subTypes = (ISubtypes)inTable;
 
         if (subTypes.HasSubtype)
@@ -739,9 +738,9 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
             if (dontSkip)
             {
               DataRow nextRow = changeTable.NewRow();
-              nextRow[(Properties.Resources.FIELD)] = fieldName;
-              nextRow[(Properties.Resources.PREVIOUS)] = previous;
-              nextRow[(Properties.Resources.NEW)] = current;
+              nextRow[Properties.Resources.FIELD] = fieldName;
+              nextRow[Properties.Resources.PREVIOUS] = previous;
+              nextRow[Properties.Resources.NEW] = current;
               changeTable.Rows.Add(nextRow);
             }
           }
@@ -757,8 +756,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       int j = table.Fields.FindField(fieldName);
       if (j != -1)
       {
-        // The field is looked up again by name, giving the same index as j.
-        IField field = table.Fields.get_Field(table.Fields.FindField(fieldName));
+        IField field = table.Fields.get_Field(j);
         IDomain domain = field.Domain;
         if (domain == null)
         {
@@ -947,8 +945,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
             // The shape is stored before the attributes, and each of the two stores writes the row
             // within the same edit operation.
             row.Store();
-            IJTXFeature bFeature = change.BeforeFeature;
-            IJTXFeature aFeature = change.AfterFeature;
 
             int cnt = GetFieldCount(change);
             for (int i = 0; i < cnt; i++)
@@ -1168,8 +1164,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       IRgbColor rgbCol;
       ISymbol sym = null;
 
-      IGraphicsContainer pGraphicsContainer = m_activeView as IGraphicsContainer;
-
       rgbCol = new RgbColor();
 
       // Adds are green, deletes red and updates blue. The faded update colour marks the before
@@ -1278,7 +1272,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         }
         if (m_app != null)
         {
-          IExtension pJTXExtension = m_app.FindExtensionByName(ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Properties.Resources.ExtensionName);
+          IExtension pJTXExtension = m_app.FindExtensionByName(Properties.Resources.ExtensionName);
 
           if (pJTXExtension != null)
           {
@@ -1597,7 +1591,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         pEnv.Width = bufferSize16Pix;
         pEnv.Height = bufferSize16Pix;
         pEnv.CenterAt(pt);
-        layerClickGeom = (IGeometry)pEnv;
+        layerClickGeom = pEnv;
       }
 
       IEnumLayer enumLayer = map.get_Layers(null, true);
@@ -1606,7 +1600,6 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
       LogDebugMessage("PopulateClosestFeatures: Building where clause");
       List<string> whereClauseList = new List<string>();
       List<IFeatureLayer> fLayerList = new List<IFeatureLayer>();
-      IQueryFilter queryFilter = new QueryFilterClass();
 
       ILayer layer = enumLayer.Next();
       while (layer != null)
@@ -1676,7 +1669,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
               // A change is placed under every tree node whose text matches its GFID and whose
               // parent's tag (the dataset name) matches its dataset, compared without regard to
               // case.
-              if (childNode.Text.ToString().ToUpper() == gfid && childNode.Parent.Tag.ToString().ToUpper() == layerName)
+              if (childNode.Text.ToUpper() == gfid && childNode.Parent.Tag.ToString().ToUpper() == layerName)
               {
                 // you need to insert the change node into the tree in sequential order
                 int addIndex;
@@ -1768,7 +1761,7 @@ namespace ESRI.ArcGIS.JTX.GDBHistoryTransactionTools.Forms
         pEnv.Width = bufferSize16Pix;
         pEnv.Height = bufferSize16Pix;
         pEnv.CenterAt(pt);
-        layerClickGeom = (IGeometry)pEnv;
+        layerClickGeom = pEnv;
       }
 
       IEnumLayer enumLayer = map.get_Layers(null, true);
